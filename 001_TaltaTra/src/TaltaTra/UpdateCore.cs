@@ -9,14 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace TaltaTra {
- public sealed class UpdateManifestOptions {public string Version; public string DownloadUrl; public bool OfflineOnly; public bool Paid; public int RequiredMajor; public string PurchaseUrl; public Dictionary<string,string> ReleaseNotes = new Dictionary<string,string>(StringComparer.Ordinal);}
- public sealed class VerifiedUpdate {
-  public string Version {get;private set;} public long SizeBytes {get;private set;} public string Sha256 {get;private set;}
-  public string InstallerFile {get;private set;} public string DownloadUrl {get;private set;} public bool Paid {get;private set;}
-  public Dictionary<string,string> ReleaseNotes {get;private set;}
-  public string PurchaseUrl {get;private set;} public int RequiredMajor {get;private set;} public DateTime PublishedUtc {get;private set;}
-  public string RawManifest {get;private set;} internal VerifiedUpdate(string version,long size,string sha256,string installerFile,string download,Dictionary<string,string> notes,bool paid,int major,string purchaseUrl,DateTime published,string raw){Version=version;SizeBytes=size;Sha256=sha256;InstallerFile=installerFile;DownloadUrl=download;ReleaseNotes=notes;Paid=paid;RequiredMajor=major;PurchaseUrl=purchaseUrl;PublishedUtc=published;RawManifest=raw;}
- }
  public static class UpdateCore {
   private static readonly UTF8Encoding Utf8=new UTF8Encoding(false,true);
   public const long MaxInstallerBytes=500*1024*1024; public const int MaxManifestBytes=64*1024; private const int MaxPayloadBytes=40000;

@@ -1,0 +1,46 @@
+// Stand-in for Microsoft.Web.WebView2.WinForms.WebView2 (the Edge runtime cannot run here).
+// The control keeps Chromium's window (see Core.cs) over its own screen area; disposing it ends Chromium.
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+
+namespace Microsoft.Web.WebView2.WinForms
+{
+    public class WebView2 : Control
+    {
+        private CoreWebView2Environment environment;
+
+        public CoreWebView2 CoreWebView2 { get; private set; }
+
+        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
+        {
+            if (CoreWebView2 != null) return;
+            this.environment = environment;
+            CoreWebView2 = await CoreWebView2.AttachAsync(environment, SynchronizationContext.Current);
+            FollowBounds();
+            SizeChanged += delegate { FollowBounds(); };
+            if (TopLevelControl != null) TopLevelControl.Move += delegate { FollowBounds(); };
+        }
+
+        private async void FollowBounds()
+        {
+            if (CoreWebView2 == null || IsDisposed || Width < 1 || Height < 1) return;
+            try { await CoreWebView2.SetBoundsAsync(RectangleToScreen(ClientRectangle)); }
+            catch (Exception error) { System.Diagnostics.Trace.WriteLine("WebView2 stand-in: window bounds: " + error.Message); }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && environment != null)
+            {
+                var browser = environment.Browser;
+                environment = null;
+                try { Task.Run(() => browser.CloseAsync()).Wait(5000); } catch (AggregateException) { }
+                try { if (browser.Process != null && !browser.Process.HasExited) browser.Process.Kill(); } catch (InvalidOperationException) { }
+            }
+            base.Dispose(disposing);
+        }
+    }
+}
