@@ -37,7 +37,7 @@ namespace Microsoft.Web.WebView2.Core
                 UserDataDir = userDataFolder,
                 DefaultViewport = null,
                 IgnoredDefaultArgs = new[] { "--enable-automation" },
-                Args = new[] { "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--disable-dev-shm-usage" }
+                Args = new[] { "--app=about:blank", "--test-type", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--disable-dev-shm-usage" }
             };
             return new CoreWebView2Environment { Browser = await Puppeteer.LaunchAsync(options).ConfigureAwait(false) };
         }
