@@ -37,7 +37,7 @@ namespace Microsoft.Web.WebView2.Core
                 UserDataDir = userDataFolder,
                 DefaultViewport = null,
                 IgnoredDefaultArgs = new[] { "--enable-automation" },
-                Args = new[] { "--app=about:blank", "--test-type", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--disable-dev-shm-usage" }
+                Args = new[] { "--test-type", "--disable-features=Translate", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--disable-dev-shm-usage" }
             };
             return new CoreWebView2Environment { Browser = await Puppeteer.LaunchAsync(options).ConfigureAwait(false) };
         }
@@ -277,7 +277,8 @@ namespace Microsoft.Web.WebView2.Core
             try
             {
                 string sides = settings.Duplex == CoreWebView2PrintDuplex.TwoSidedLongEdge ? "two-sided-long-edge" : settings.Duplex == CoreWebView2PrintDuplex.TwoSidedShortEdge ? "two-sided-short-edge" : "one-sided";
-                return Run("lp", "-d \"" + settings.PrinterName + "\" -n " + settings.Copies + " -o sides=" + sides + " \"" + file + "\"") == 0 ? CoreWebView2PrintStatus.Succeeded : CoreWebView2PrintStatus.OtherError;
+                string media = "Custom." + settings.PageWidth.ToString("0.###", CultureInfo.InvariantCulture) + "x" + settings.PageHeight.ToString("0.###", CultureInfo.InvariantCulture) + "in";
+                return Run("lp", "-d \"" + settings.PrinterName + "\" -n " + settings.Copies + " -o media=" + media + " -o sides=" + sides + " \"" + file + "\"") == 0 ? CoreWebView2PrintStatus.Succeeded : CoreWebView2PrintStatus.OtherError;
             }
             finally { File.Delete(file); }
         }
@@ -296,6 +297,8 @@ namespace Microsoft.Web.WebView2.Core
             }
             catch (System.ComponentModel.Win32Exception) { return -1; }
         }
+
+        internal Task BringToFrontAsync() { return page.BringToFrontAsync(); }
 
         internal async Task SetBoundsAsync(System.Drawing.Rectangle screen)
         {

@@ -21,7 +21,12 @@ namespace Microsoft.Web.WebView2.WinForms
             CoreWebView2 = await CoreWebView2.AttachAsync(environment, SynchronizationContext.Current);
             FollowBounds();
             SizeChanged += delegate { FollowBounds(); };
-            if (TopLevelControl != null) TopLevelControl.Move += delegate { FollowBounds(); };
+            var form = TopLevelControl as Form;
+            if (form != null)
+            {
+                form.Move += delegate { FollowBounds(); };
+                form.Activated += async delegate { if (CoreWebView2 != null && !IsDisposed) await CoreWebView2.BringToFrontAsync(); };
+            }
         }
 
         private async void FollowBounds()
