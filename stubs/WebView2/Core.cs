@@ -39,7 +39,7 @@ namespace Microsoft.Web.WebView2.Core
                 IgnoredDefaultArgs = new[] { "--enable-automation" },
                 Args = new[] { "--test-type", "--disable-features=Translate", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--disable-dev-shm-usage" }
             };
-            return new CoreWebView2Environment { Browser = await Puppeteer.LaunchAsync(options).ConfigureAwait(false) };
+            return new CoreWebView2Environment { Browser = await Task.Run(() => Puppeteer.LaunchAsync(options)).ConfigureAwait(false) };
         }
 
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
@@ -230,13 +230,13 @@ namespace Microsoft.Web.WebView2.Core
 
         public async Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
         {
-            return (await page.EvaluateExpressionOnNewDocumentAsync(javaScript).ConfigureAwait(false)).Identifier;
+            return (await Task.Run(() => page.EvaluateExpressionOnNewDocumentAsync(javaScript)).ConfigureAwait(false)).Identifier;
         }
 
         public async void Navigate(string uri)
         {
             bool success = true;
-            try { await page.GoToAsync(uri).ConfigureAwait(false); }
+            try { await Task.Run(() => page.GoToAsync(uri)).ConfigureAwait(false); }
             catch (NavigationException) { success = false; }
             await OnUi(() => { NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = success, WebErrorStatus = success ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.OperationCanceled }); return true; }).ConfigureAwait(false);
         }
@@ -246,23 +246,27 @@ namespace Microsoft.Web.WebView2.Core
         {
             try
             {
-                IJSHandle value = await page.EvaluateExpressionHandleAsync(javaScript).ConfigureAwait(false);
-                return await page.EvaluateFunctionAsync<string>("v => { const j = JSON.stringify(v); return j === undefined ? 'null' : j; }", value).ConfigureAwait(false);
+                return await Task.Run(async () =>
+                {
+                    IJSHandle value = await page.EvaluateExpressionHandleAsync(javaScript).ConfigureAwait(false);
+                    return await page.EvaluateFunctionAsync<string>("v => { const j = JSON.stringify(v); return j === undefined ? 'null' : j; }", value).ConfigureAwait(false);
+                }).ConfigureAwait(false);
             }
             catch (EvaluationFailedException) { return "null"; }
         }
 
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
-            posting = posting.ContinueWith(_ => page.EvaluateExpressionAsync("window.__webview2Deliver(" + webMessageAsJson + ")")).Unwrap();
+            posting = posting.ContinueWith(_ => page.EvaluateExpressionAsync("window.__webview2Deliver(" + webMessageAsJson + ")"), TaskScheduler.Default).Unwrap();
         }
 
+        // Every PuppeteerSharp call runs on the thread pool, never with the UI thread's synchronization context.
         // Prints the page as PDF at the settings' size and margins and hands it to CUPS (lp) for settings.PrinterName.
         public async Task<CoreWebView2PrintStatus> PrintAsync(CoreWebView2PrintSettings settings)
         {
             if (string.IsNullOrEmpty(settings.PrinterName) || Run("lpstat", "-p \"" + settings.PrinterName + "\"") != 0) return CoreWebView2PrintStatus.PrinterUnavailable;
             Func<double, string> inches = v => v.ToString(CultureInfo.InvariantCulture) + "in";
-            byte[] pdf = await page.PdfDataAsync(new PdfOptions
+            var options = new PdfOptions
             {
                 Width = inches(settings.PageWidth),
                 Height = inches(settings.PageHeight),
@@ -271,7 +275,8 @@ namespace Microsoft.Web.WebView2.Core
                 Scale = (decimal)settings.ScaleFactor,
                 PrintBackground = settings.ShouldPrintBackgrounds,
                 DisplayHeaderFooter = settings.ShouldPrintHeaderAndFooter
-            }).ConfigureAwait(false);
+            };
+            byte[] pdf = await Task.Run(() => page.PdfDataAsync(options)).ConfigureAwait(false);
             string file = Path.Combine(Path.GetTempPath(), "webview2-print-" + Guid.NewGuid().ToString("N") + ".pdf");
             File.WriteAllBytes(file, pdf);
             try
@@ -298,13 +303,19 @@ namespace Microsoft.Web.WebView2.Core
             catch (System.ComponentModel.Win32Exception) { return -1; }
         }
 
-        internal Task BringToFrontAsync() { return page.BringToFrontAsync(); }
+        internal Task BringToFrontAsync() { return Task.Run(() => page.BringToFrontAsync()); }
 
-        internal async Task SetBoundsAsync(System.Drawing.Rectangle screen)
+        // Chromium's window over the control's screen area, or minimized while another window of the program is active.
+        internal Task SetBoundsAsync(System.Drawing.Rectangle screen) { return Task.Run(() => WindowAsync(new Dictionary<string, object> { { "windowState", "normal" } }, new Dictionary<string, object> { { "left", screen.Left }, { "top", screen.Top }, { "width", screen.Width }, { "height", screen.Height } })); }
+
+        internal Task MinimizeAsync() { return Task.Run(() => WindowAsync(new Dictionary<string, object> { { "windowState", "minimized" } })); }
+
+        private async Task WindowAsync(params Dictionary<string, object>[] steps)
         {
             ICDPSession session = await page.Target.CreateCDPSessionAsync().ConfigureAwait(false);
             var window = await session.SendAsync("Browser.getWindowForTarget").ConfigureAwait(false);
-            await session.SendAsync("Browser.setWindowBounds", new Dictionary<string, object> { { "windowId", window.Value.GetProperty("windowId").GetInt32() }, { "bounds", new Dictionary<string, object> { { "left", screen.Left }, { "top", screen.Top }, { "width", screen.Width }, { "height", screen.Height } } } }).ConfigureAwait(false);
+            foreach (var bounds in steps)
+                await session.SendAsync("Browser.setWindowBounds", new Dictionary<string, object> { { "windowId", window.Value.GetProperty("windowId").GetInt32() }, { "bounds", bounds } }).ConfigureAwait(false);
             await session.DetachAsync().ConfigureAwait(false);
         }
     }

@@ -18,14 +18,19 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             if (CoreWebView2 != null) return;
             this.environment = environment;
-            CoreWebView2 = await CoreWebView2.AttachAsync(environment, SynchronizationContext.Current);
+            SynchronizationContext ui = SynchronizationContext.Current;
+            CoreWebView2 = await Task.Run(() => CoreWebView2.AttachAsync(environment, ui));
             FollowBounds();
             SizeChanged += delegate { FollowBounds(); };
             var form = TopLevelControl as Form;
             if (form != null)
             {
                 form.Move += delegate { FollowBounds(); };
-                form.Activated += async delegate { if (CoreWebView2 != null && !IsDisposed) await CoreWebView2.BringToFrontAsync(); };
+                form.Activated += async delegate { if (CoreWebView2 == null || IsDisposed) return; FollowBounds(); await CoreWebView2.BringToFrontAsync(); };
+                form.Deactivate += delegate
+                {
+                    BeginInvoke((Action)(async () => { if (CoreWebView2 != null && !IsDisposed && Form.ActiveForm != null && Form.ActiveForm != form) await CoreWebView2.MinimizeAsync(); }));
+                };
             }
         }
 
