@@ -124,15 +124,18 @@ namespace TaltaTra
 
         private static Form Dialog(string title)
         {
-            var dialog = new Form { Text = title, ClientSize = new Size(480, 330), StartPosition = FormStartPosition.CenterScreen, Font = new Font("Segoe UI", 10F), FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = true };
-            dialog.Controls.Add(new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, AutoScroll = true });
+            var dialog = new Form { Text = title, ClientSize = new Size(480, 430), StartPosition = FormStartPosition.CenterScreen, Font = new Font("Segoe UI", 10F), FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = true };
+            var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1 };
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            dialog.Controls.Add(layout);
             return dialog;
         }
 
         private static void Add(TableLayoutPanel layout, Control control)
         {
             control.Margin = new Padding(3, 4, 3, 4);
-            if (control is TextBox) control.Dock = DockStyle.Top;
+            if (control is TextBox) control.Dock = DockStyle.Fill;
+            if (control is Label) control.MaximumSize = new Size(430, 0);
             layout.Controls.Add(control);
         }
 
@@ -146,7 +149,7 @@ namespace TaltaTra
 
         private static Label Status(TableLayoutPanel layout)
         {
-            var status = new Label { AutoSize = true, MaximumSize = new Size(430, 0), ForeColor = Color.FromArgb(160, 40, 30) };
+            var status = new Label { AutoSize = true, ForeColor = Color.FromArgb(160, 40, 30) };
             Add(layout, status);
             return status;
         }

@@ -27,10 +27,20 @@ namespace Microsoft.Web.WebView2.WinForms
             {
                 form.Move += delegate { FollowBounds(); };
                 form.Activated += async delegate { if (CoreWebView2 == null || IsDisposed) return; FollowBounds(); await CoreWebView2.BringToFrontAsync(); };
-                form.Deactivate += delegate
+                // While another window of the program is open (dialog, settings, message), Chromium's window steps aside.
+                bool minimized = false;
+                var watch = new System.Windows.Forms.Timer { Interval = 250 };
+                watch.Tick += async delegate
                 {
-                    BeginInvoke((Action)(async () => { if (CoreWebView2 != null && !IsDisposed && Form.ActiveForm != null && Form.ActiveForm != form) await CoreWebView2.MinimizeAsync(); }));
+                    bool others = false;
+                    foreach (Form open in Application.OpenForms) others |= open != form && open.Visible;
+                    if (CoreWebView2 == null || IsDisposed || others == minimized) return;
+                    minimized = others;
+                    if (minimized) await CoreWebView2.MinimizeAsync();
+                    else { FollowBounds(); await CoreWebView2.BringToFrontAsync(); }
                 };
+                watch.Start();
+                Disposed += delegate { watch.Dispose(); };
             }
         }
 
