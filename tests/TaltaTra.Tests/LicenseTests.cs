@@ -54,14 +54,19 @@ namespace TaltaTra.Tests
         public void ActivationWindowRefusesALicenceNotSignedForThisProgram()
         {
             using (var folder = new TempFolder())
-            using (var form = new ActivationForm(new DesktopStorage(folder.Path), Device))
             {
                 var storage = new DesktopStorage(folder.Path);
                 string file = folder.File("fremd.ttlicense");
                 File.WriteAllText(file, Licence(Device));
-                var error = Assert.Throws<InvalidDataException>(() => form.ImportFile(file));
-                Assert.Equal("Die Signatur der Lizenz ist ungültig.", error.Message);
-                Assert.Null(form.ActiveLicense);
+                Ui.Run(() =>
+                {
+                    using (var form = new ActivationForm(storage, Device))
+                    {
+                        var error = Assert.Throws<InvalidDataException>(() => form.ImportFile(file));
+                        Assert.Equal("Die Signatur der Lizenz ist ungültig.", error.Message);
+                        Assert.Null(form.ActiveLicense);
+                    }
+                });
                 Assert.False(File.Exists(storage.LicensePath));
             }
         }

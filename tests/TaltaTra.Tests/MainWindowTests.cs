@@ -35,36 +35,39 @@ namespace TaltaTra.Tests
                 int printed = Directory.Exists(pdfs) ? Directory.GetFiles(pdfs).Length : 0;
                 Exception failure = null;
                 string printStatus = null, overflowStatus = null, answer = null;
-                var form = new MainForm(storage, Device, null);
-                var web = form.Controls.OfType<WebView2>().Single();
-                var printerDialog = new Timer { Interval = 300 };
-                printerDialog.Tick += delegate
+                Ui.Run(() =>
                 {
-                    foreach (Form dialog in Application.OpenForms.Cast<Form>().ToArray())
-                        if (dialog != form && dialog.AcceptButton != null) ((Button)dialog.AcceptButton).PerformClick();
-                };
-                form.Shown += async delegate
-                {
-                    try
+                    var form = new MainForm(storage, Device, null);
+                    var web = form.Controls.OfType<WebView2>().Single();
+                    var printerDialog = new Timer { Interval = 300 };
+                    printerDialog.Tick += delegate
                     {
-                        await Until(web, "window.f = id => document.getElementById(id); window.__TALTATRA_READY__ === true && document.getElementById('info').textContent", v => v.Contains("DEMO") && v.Contains(Device));
-                        await web.CoreWebView2.ExecuteScriptAsync("f('name').value = 'Anna Muster'; f('destination').value = 'Lissabon'; f('quantity').value = 2; f('add').click();");
-                        await Until(web, "document.querySelector('[data-action=\"onedrive.status\"]').click()", v => true);
-                        answer = await Until(web, "f('status').textContent", v => v != "\"\"");
-                        await web.CoreWebView2.ExecuteScriptAsync("f('printMode').value = 'fold'; f('printMode').dispatchEvent(new Event('change'));");
-                        printerDialog.Start();
-                        await web.CoreWebView2.ExecuteScriptAsync("f('status').textContent = ''; document.querySelector('[data-action=\"print\"]').click();");
-                        printStatus = await Until(web, "f('status').textContent", v => v != "\"\"");
-                        await web.CoreWebView2.ExecuteScriptAsync("f('status').textContent = ''; f('name').value = 'Anna ' + 'Muster '.repeat(20); f('add').click(); document.querySelector('[data-action=\"print\"]').click();");
-                        overflowStatus = await Until(web, "f('status').textContent", v => v != "\"\"");
-                        printerDialog.Stop();
-                        File.Delete(storage.DataPath);
-                    }
-                    catch (Exception error) { failure = error; }
-                    form.Close();
-                };
-                Application.Run(form);
-                printerDialog.Dispose();
+                        foreach (Form dialog in Application.OpenForms.Cast<Form>().ToArray())
+                            if (dialog != form && dialog.AcceptButton != null) ((Button)dialog.AcceptButton).PerformClick();
+                    };
+                    form.Shown += async delegate
+                    {
+                        try
+                        {
+                            await Until(web, "window.f = id => document.getElementById(id); window.__TALTATRA_READY__ === true && document.getElementById('info').textContent", v => v.Contains("DEMO") && v.Contains(Device));
+                            await web.CoreWebView2.ExecuteScriptAsync("f('name').value = 'Anna Muster'; f('destination').value = 'Lissabon'; f('quantity').value = 2; f('add').click();");
+                            await Until(web, "document.querySelector('[data-action=\"onedrive.status\"]').click()", v => true);
+                            answer = await Until(web, "f('status').textContent", v => v != "\"\"");
+                            await web.CoreWebView2.ExecuteScriptAsync("f('printMode').value = 'fold'; f('printMode').dispatchEvent(new Event('change'));");
+                            printerDialog.Start();
+                            await web.CoreWebView2.ExecuteScriptAsync("f('status').textContent = ''; document.querySelector('[data-action=\"print\"]').click();");
+                            printStatus = await Until(web, "f('status').textContent", v => v != "\"\"");
+                            await web.CoreWebView2.ExecuteScriptAsync("f('status').textContent = ''; f('name').value = 'Anna ' + 'Muster '.repeat(20); f('add').click(); document.querySelector('[data-action=\"print\"]').click();");
+                            overflowStatus = await Until(web, "f('status').textContent", v => v != "\"\"");
+                            printerDialog.Stop();
+                            File.Delete(storage.DataPath);
+                        }
+                        catch (Exception error) { failure = error; }
+                        form.Close();
+                    };
+                    Application.Run(form);
+                    printerDialog.Dispose();
+                });
                 Assert.Null(failure);
                 Assert.Equal("\"Keine OneDrive-Datei festgelegt.\"", answer);
                 Assert.Equal("\"Druckauftrag gesendet an PDF\"", printStatus);

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -24,21 +27,49 @@ namespace TaltaTra.Tests
         public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
     }
 
+    // All windows of the tests live on one thread, as in the program: Mono's WinForms marshals await continuations
+    // to the thread that first used it.
+    internal static class Ui
+    {
+        private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+
+        static Ui()
+        {
+            var thread = new Thread(() => { foreach (Action action in Work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
+        internal static void Run(Action action)
+        {
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                Work.Add(() => { try { action(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+                done.Wait();
+            }
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+    }
+
     internal static class Dialogs
     {
-        // Runs action while a timer closes every window it opens (message boxes), returning the captions seen.
+        // Runs action on the UI thread while a timer closes every window it opens (message boxes), returning the captions seen.
         internal static string Dismissing(Action action)
         {
             string seen = "";
-            using (var timer = new Timer { Interval = 200 })
+            Ui.Run(() =>
             {
-                timer.Tick += delegate
+                using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
                 {
-                    foreach (Form form in new System.Collections.ArrayList(Application.OpenForms)) { seen += form.Text + "|"; form.Close(); }
-                };
-                timer.Start();
-                action();
-            }
+                    timer.Tick += delegate
+                    {
+                        foreach (Form form in new System.Collections.ArrayList(Application.OpenForms)) { seen += form.Text + "|"; form.Close(); }
+                    };
+                    timer.Start();
+                    action();
+                }
+            });
             return seen;
         }
     }
