@@ -122,6 +122,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly IPage page;
         private readonly SynchronizationContext ui;
         private readonly List<Regex> filters = new List<Regex>();
+        private readonly HashSet<IPage> popups = new HashSet<IPage>();
         private Task posting = Task.FromResult(0);
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
@@ -185,6 +186,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private async void OnPopup(object sender, PopupEventArgs e)
         {
+            lock (popups) if (!popups.Add(e.PopupPage)) return;
             bool handled = await OnUi(() => { var args = new CoreWebView2NewWindowRequestedEventArgs(); NewWindowRequested?.Invoke(this, args); return args.Handled; }).ConfigureAwait(false);
             if (handled) await e.PopupPage.CloseAsync().ConfigureAwait(false);
         }

@@ -26,14 +26,14 @@ namespace Microsoft.Web.WebView2.WinForms
             if (form != null)
             {
                 form.Move += delegate { FollowBounds(); };
-                form.Activated += async delegate { if (CoreWebView2 == null || IsDisposed) return; FollowBounds(); await CoreWebView2.BringToFrontAsync(); };
                 // While another window of the program is open (dialog, settings, message), Chromium's window steps aside.
                 bool minimized = false;
+                Func<bool> othersOpen = () => { foreach (Form open in Application.OpenForms) if (open != form && open.Visible) return true; return false; };
+                form.Activated += async delegate { if (CoreWebView2 == null || IsDisposed || othersOpen()) return; FollowBounds(); await CoreWebView2.BringToFrontAsync(); };
                 var watch = new System.Windows.Forms.Timer { Interval = 250 };
                 watch.Tick += async delegate
                 {
-                    bool others = false;
-                    foreach (Form open in Application.OpenForms) others |= open != form && open.Visible;
+                    bool others = othersOpen();
                     if (CoreWebView2 == null || IsDisposed || others == minimized) return;
                     minimized = others;
                     if (minimized) await CoreWebView2.MinimizeAsync();
