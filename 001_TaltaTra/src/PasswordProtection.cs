@@ -19,7 +19,7 @@ namespace TaltaTra
 
         internal bool Enabled { get { return File.Exists(path); } }
 
-        internal bool EnsureUnlocked(IWin32Window owner) { return !Enabled || Unlock(owner); }
+        internal bool EnsureUnlocked(IWin32Window owner) { return Unlock(owner); }
 
         internal bool Lock(IWin32Window owner) { return Unlock(owner); }
 

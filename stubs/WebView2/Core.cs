@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Web.WebView2.Core (WebView2 runtime = Edge, which cannot run here).
 // Only the members TaltaTra Studio calls. They hand on to Debian's Chromium through PuppeteerSharp:
 // one Chromium window per environment, its first page is the CoreWebView2. Events are raised on the UI thread.
+// Every PuppeteerSharp call runs on the thread pool, never with the UI thread's synchronization context.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -262,7 +263,6 @@ namespace Microsoft.Web.WebView2.Core
             posting = posting.ContinueWith(_ => page.EvaluateExpressionAsync("window.__webview2Deliver(" + webMessageAsJson + ")"), TaskScheduler.Default).Unwrap();
         }
 
-        // Every PuppeteerSharp call runs on the thread pool, never with the UI thread's synchronization context.
         // Prints the page as PDF at the settings' size and margins and hands it to CUPS (lp) for settings.PrinterName.
         public async Task<CoreWebView2PrintStatus> PrintAsync(CoreWebView2PrintSettings settings)
         {
