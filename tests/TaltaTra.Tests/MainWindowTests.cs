@@ -82,5 +82,35 @@ namespace TaltaTra.Tests
                 Assert.DoesNotContain(Directory.GetDirectories("/proc").Where(p => File.Exists(Path.Combine(p, "cmdline"))), p => { try { return File.ReadAllText(Path.Combine(p, "cmdline")).Contains(profile); } catch (IOException) { return false; } });
             }
         }
+
+        // Stored data that the page refuses stays as it is on close, for its recovery.
+        [Fact]
+        public void DataThePageCannotLoadIsKeptOnClose()
+        {
+            using (var folder = new TempFolder())
+            {
+                var storage = new DesktopStorage(Path.Combine(folder.Path, "Data")) { Isolated = true };
+                new TrialStore(storage.Root, Device).Check(DateTime.UtcNow, true);
+                const string stored = "{\"version\":\"1.1.17\",\"people\":[{\"name\":\"Anna Muster\"}]}";
+                File.WriteAllText(storage.DataPath, stored);
+                Exception failure = null;
+                string status = null;
+                Ui.Run(() =>
+                {
+                    var form = new MainForm(storage, Device, null);
+                    var web = form.Controls.OfType<WebView2>().Single();
+                    form.Shown += async delegate
+                    {
+                        try { status = await Until(web, "window.__TALTATRA_READY__ === true && document.getElementById('status').textContent", v => v.StartsWith("\"")); }
+                        catch (Exception error) { failure = error; }
+                        form.Close();
+                    };
+                    Application.Run(form);
+                });
+                Assert.Null(failure);
+                Assert.Equal("\"Keine gültige TaltaTra-Sicherung.\"", status);
+                Assert.Equal(stored, File.ReadAllText(storage.DataPath));
+            }
+        }
     }
 }
