@@ -49,10 +49,10 @@ namespace TaltaTra
             try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             browser.Dock = DockStyle.Fill;
             Controls.Add(browser);
-            var update = new Button { Text = NativeText.S("Lizenz importieren", "Import licence", "Importer une licence", "Importa licenza"), AutoSize = true, Height = 32, Margin = new Padding(4) };
-            update.Click += delegate { ActivateLicense(); };
+            var importLicense = new Button { Text = NativeText.S("Lizenz importieren", "Import licence", "Importer une licence", "Importa licenza"), AutoSize = true, Height = 32, Margin = new Padding(4) };
+            importLicense.Click += delegate { ActivateLicense(); };
             demoBar.Controls.Add(demoLabel);
-            demoBar.Controls.Add(update);
+            demoBar.Controls.Add(importLicense);
             Controls.Add(demoBar);
             var feedback = new Button { Text = "Feedback", AutoSize = true, Height = 32, Margin = new Padding(4) };
             feedback.Click += delegate

@@ -37,7 +37,7 @@ namespace TaltaTra
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            string base_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DaldaVik", "TaltaTraStudio");
+            string basePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DaldaVik", "TaltaTraStudio");
             try
             {
                 if (UpdateRunnerActive())
@@ -54,9 +54,9 @@ namespace TaltaTra
                         return;
                     }
                     if (UpdateRunnerActive()) return;
-                    var storage = new DesktopStorage(base_path);
+                    var storage = new DesktopStorage(basePath);
                     UiText.Language = storage.Language();
-                    var password = new PasswordProtection(base_path);
+                    var password = new PasswordProtection(basePath);
                     if (!password.EnsureUnlocked(null)) return;
                     storage.EnsureStartupSnapshot(Version);
                     storage.SetLanguage(UiText.Language);

@@ -26,8 +26,8 @@ namespace TaltaTra
 
         public static string T(string key, params object[] args)
         {
-            string[] evidenceForms;
-            if (!Texts.TryGetValue(key ?? "", out evidenceForms))
+            string[] translations;
+            if (!Texts.TryGetValue(key ?? "", out translations))
             {
                 // Older native messages contain dynamic suffixes after a German
                 // prefix. Known prefixes keep the same keys and placeholders, so
@@ -37,11 +37,11 @@ namespace TaltaTra
                 {
                     if (string.Equals(pair.Value[0], key, StringComparison.Ordinal))
                     {
-                        evidenceForms = pair.Value;
+                        translations = pair.Value;
                         break;
                     }
                 }
-                if (evidenceForms == null)
+                if (translations == null)
                 {
                     if (key != null && key.StartsWith("Ungültiges Lizenzfeld: ", StringComparison.Ordinal))
                         return T("license.invalidField", key.Substring("Ungültiges Lizenzfeld: ".Length));
@@ -51,7 +51,7 @@ namespace TaltaTra
                 }
             }
             int index = language == "it" ? 1 : language == "fr" ? 2 : language == "en" ? 3 : 0;
-            string format = evidenceForms[index];
+            string format = translations[index];
             return args != null && args.Length > 0
                 ? string.Format(CultureInfo.GetCultureInfo(language), format, args)
                 : format;

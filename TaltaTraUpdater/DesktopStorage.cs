@@ -5,7 +5,7 @@ using Microsoft.Win32;
 
 namespace TaltaTra {
 internal sealed class DesktopStorage {
-internal const string RegistryPath = @"Software\ExampleVendor\TaltaTraStudio";
+internal const string RegistryPath = @"Software\DaldaVik\TaltaTraStudio";
 internal readonly string Root;
 internal bool Isolated;
 internal DesktopStorage(string root){ Root = root; Directory.CreateDirectory(root); }
