@@ -67,7 +67,7 @@ namespace TaltaTra
         {
             using(SaveFileDialog dlg=new SaveFileDialog{Filter=UiText.T("TaltaTra-Geräteanfrage (*.ttrequest)|*.ttrequest"), FileName="TaltaTra-Geraeteanfrage.ttrequest"}) {
                 if (dlg.ShowDialog(this)==DialogResult.OK) try {
-                    DesktopStorage.AtomicWrite(dlg.FileName, Json.Stringify(new Dictionary<string,object>{{"product","taltatra-studio-desktop"},{"version","1.1.17"},{"deviceCode",device}}), false);
+                    DesktopStorage.AtomicWrite(dlg.FileName, Json.Stringify(new Dictionary<string,object>{{"product",LicenseCore.ProductId},{"version",Program.Version},{"deviceCode",device}}), false);
                     status.Text=UiText.T("activation.requestSaved");
                 } catch (Exception ex) { status.Text=UiText.T(ex.Message); }
             }

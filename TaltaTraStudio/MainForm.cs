@@ -34,8 +34,7 @@ namespace TaltaTra
             device = code;
             license = info;
             protection = password ?? new PasswordProtection(data.Root);
-            var storageRef = storage;
-            updates = new UpdateCoordinator(storageRef, this, delegate
+            updates = new UpdateCoordinator(storage, this, delegate
             {
                 if (settingsDialog != null && !settingsDialog.IsDisposed) settingsDialog.Close();
                 Close();
@@ -93,7 +92,7 @@ namespace TaltaTra
             demoBar.Visible = license == null;
             demoLabel.Text = allowed ? NativeText.S("DEMO – verbleibende Tage: ", "DEMO – days remaining: ", "DÉMO – jours restants : ", "DEMO – giorni rimanenti: ") + (trialStatus == null ? 0 : trialStatus.DaysLeft(DateTime.UtcNow)) : NativeText.S("Demo abgelaufen – bitte Lizenz importieren.", "Demo expired – please import a licence.", "Démo expirée – importez une licence.", "Demo scaduta – importare una licenza.");
             browser.Enabled = allowed;
-            Text = "TaltaTra Studio 1.1.17" + (license == null ? " – DEMO" : "");
+            Text = "TaltaTra Studio " + Program.Version + (license == null ? " – DEMO" : "");
         }
         private async void ActivateLicense()
         {
@@ -129,17 +128,16 @@ namespace TaltaTra
                 web.DownloadStarting += delegate(object s, CoreWebView2DownloadStartingEventArgs e) { e.Cancel = true; e.Handled = true; };
                 web.AddWebResourceRequestedFilter(Origin + "/*", CoreWebView2WebResourceContext.All);
                 var resources = new AppResources { Env = env };
-                web.WebResourceRequested += new EventHandler<CoreWebView2WebResourceRequestedEventArgs>(resources.OnResource);
-                web.WebMessageReceived += new EventHandler<CoreWebView2WebMessageReceivedEventArgs>(HandleMessage);
+                web.WebResourceRequested += resources.OnResource;
+                web.WebMessageReceived += HandleMessage;
                 Dictionary<string, object> boot = new Dictionary<string, object>();
                 boot.Add("demo", license == null);
                 boot.Add("backup", offeredData);
-                boot.Add("version", "1.1.17");
+                boot.Add("version", Program.Version);
                 boot.Add("language", UiText.Language);
                 boot.Add("license", new Dictionary<string, object> { { "customer", license == null ? "DEMO" : license.Customer }, { "licenseId", license == null ? "" : license.LicenseId }, { "deviceCode", device } });
                 boot.Add("oneDrive", storage.OneDriveStatus());
-                Dictionary<string, object> message = boot;
-                await web.AddScriptToExecuteOnDocumentCreatedAsync("window.__TALTATRA_BOOT__=" + Json.Stringify(message) + ";");
+                await web.AddScriptToExecuteOnDocumentCreatedAsync("window.__TALTATRA_BOOT__=" + Json.Stringify(boot) + ";");
                 web.NavigationCompleted += async delegate(object s, CoreWebView2NavigationCompletedEventArgs e)
                 {
                     if (!e.IsSuccess) { MessageBox.Show(UiText.T("app.loadFailed", e.WebErrorStatus), "TaltaTra Studio"); return; }
@@ -270,7 +268,6 @@ namespace TaltaTra
                 Reply(id, result, null);
             }
             catch (Exception error) { if (id != null) Reply(id, null, UiText.T(error.Message)); }
-            await Task.FromResult(0);
         }
         private object ChooseBackup(string existing, bool link)
         {
@@ -293,7 +290,7 @@ namespace TaltaTra
             RequireLicense();
             using (var dialog = new Form { Text = UiText.T("menu.about"), ClientSize = new Size(660, 530), Font = new Font("Segoe UI", 10F), StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false })
             {
-                var text = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = System.Drawing.SystemColors.Control, Location = new Point(25, 22), Size = new Size(610, 415), Text = "TaltaTra Studio 1.1.17\r\n" + UiText.T("about.active") + "\r\n\r\n" + UiText.T("about.customer") + " " + license.Customer + "\r\n" + UiText.T("about.licenseId") + " " + license.LicenseId + "\r\n" + UiText.T("about.device") + " " + device + "\r\n\r\n" + UiText.T("about.provider") + "\r\n" + Program.Provider.Replace("\n", "\r\n") + "\r\n\r\n" + UiText.T("about.folder") + "\r\n" + storage.Root + "\r\n\r\n" + UiText.T("about.sources") + "\r\n" + UiText.T("about.notices") };
+                var text = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = System.Drawing.SystemColors.Control, Location = new Point(25, 22), Size = new Size(610, 415), Text = "TaltaTra Studio " + Program.Version + "\r\n" + UiText.T("about.active") + "\r\n\r\n" + UiText.T("about.customer") + " " + license.Customer + "\r\n" + UiText.T("about.licenseId") + " " + license.LicenseId + "\r\n" + UiText.T("about.device") + " " + device + "\r\n\r\n" + UiText.T("about.provider") + "\r\n" + Program.Provider.Replace("\n", "\r\n") + "\r\n\r\n" + UiText.T("about.folder") + "\r\n" + storage.Root + "\r\n\r\n" + UiText.T("about.sources") + "\r\n" + UiText.T("about.notices") };
                 var close = new Button { Text = "Schliessen", Location = new Point(505, 465), Size = new Size(128, 36), DialogResult = DialogResult.OK };
                 var order = new Button { Text = LicenseOrder.Caption, Name = "orderLicense", Location = new Point(25, 465), Size = new Size(250, 36) };
                 order.Click += delegate { LicenseOrder.Open(dialog, device); };
@@ -339,8 +336,7 @@ namespace TaltaTra
             try
             {
                 string stateJson = await browser.CoreWebView2.ExecuteScriptAsync("window.__TALTATRA_READY__ && window.__TALTATRA_CAN_SAVE__ ? JSON.stringify(buildBackupPayload()) : null");
-                string value = stateJson;
-                string state = Json.ParseValue(value, 16000000) as string;
+                string state = Json.ParseValue(stateJson, 16000000) as string;
                 if (state != null) storage.SaveBackup(Json.ParseObject(state, 8000000));
                 else if (updates.InstallOnExit) throw new InvalidDataException("Data recovery is required before updating.");
                 if (updates.InstallOnExit) await updates.PrepareRunnerAsync();

@@ -52,14 +52,14 @@ namespace TaltaTra
             Full(Label("Automatisch: kostenlose Updates werden beim Beenden installiert. Kostenpflichtige Hauptversionen benötigen deine Freigabe und eine passende Lizenz.", "Automatic mode installs free updates when you exit. Paid major upgrades require your approval and a suitable licence.", "Le mode automatique installe les mises à jour gratuites à la fermeture. Les versions majeures payantes nécessitent votre accord et une licence adaptée.", "La modalità automatica installa gli aggiornamenti gratuiti alla chiusura. Le versioni principali a pagamento richiedono conferma e una licenza adeguata."));
             FlowLayoutPanel updateRow = Flow();
             Button(updateRow, "Jetzt prüfen", "Check now", "Vérifier maintenant", "Verifica ora", async () => {
-                if (SaveSource()) await this.updates.CheckAsync(true);
+                if (SaveSource()) await updates.CheckAsync(true);
             });
-            Button(updateRow, "Updatepaket öffnen", "Open update package", "Ouvrir un paquet", "Apri pacchetto", () => this.updates.ImportAsync());
-            Button(updateRow, "Jetzt installieren", "Install now", "Installer maintenant", "Installa ora", () => { this.updates.InstallPending(); return Task.FromResult(0); });
-            Button(updateRow, "Vormerkung entfernen", "Discard pending update", "Annuler la mise à jour", "Annulla aggiornamento", () => { this.updates.CancelPending(); return Task.FromResult(0); });
+            Button(updateRow, "Updatepaket öffnen", "Open update package", "Ouvrir un paquet", "Apri pacchetto", () => updates.ImportAsync());
+            Button(updateRow, "Jetzt installieren", "Install now", "Installer maintenant", "Installa ora", () => { updates.InstallPending(); return Task.FromResult(0); });
+            Button(updateRow, "Vormerkung entfernen", "Discard pending update", "Annuler la mise à jour", "Annulla aggiornamento", () => { updates.CancelPending(); return Task.FromResult(0); });
             Full(updateRow);
             FlowLayoutPanel licenceRow = Flow();
-            Button(licenceRow, "Upgrade-Lizenz importieren", "Import upgrade licence", "Importer une licence", "Importa licenza upgrade", () => { this.updates.ImportLicense(); return Task.FromResult(0); });
+            Button(licenceRow, "Upgrade-Lizenz importieren", "Import upgrade licence", "Importer une licence", "Importa licenza upgrade", () => { updates.ImportLicense(); return Task.FromResult(0); });
             Full(licenceRow);
             status.AutoSize = true;
             status.MaximumSize = new System.Drawing.Size(720, 0);
@@ -85,18 +85,18 @@ namespace TaltaTra
                 UiText.Language = code;
                 languageChanged(code);
                 RefreshLabels();
-                this.updates.RefreshLanguage();
+                updates.RefreshLanguage();
             };
             mode.SelectedIndexChanged += delegate
             {
                 if (!loading)
                 {
                     storage.SavePreference("updateMode", (new string[] { "manual", "notify", "auto" })[Math.Max(0, mode.SelectedIndex)]);
-                    this.updates.ModeChanged();
+                    updates.ModeChanged();
                 }
             };
-            this.updates.StatusChanged += UpdateStatus;
-            FormClosed += delegate { this.updates.StatusChanged -= UpdateStatus; };
+            updates.StatusChanged += UpdateStatus;
+            FormClosed += delegate { updates.StatusChanged -= UpdateStatus; };
             UpdateStatus();
         }
 

@@ -44,7 +44,7 @@ namespace TaltaTra
             "Hello,\r\n\r\nI would like to order a TaltaTra Studio licence. Please send me pricing and payment information.\r\n\r\n",
             "Bonjour,\r\n\r\nJe souhaite commander une licence TaltaTra Studio. Merci de me transmettre le prix et les informations de paiement.\r\n\r\n",
             "Buongiorno,\r\n\r\nDesidero ordinare una licenza TaltaTra Studio. Vi prego di inviarmi il prezzo e le informazioni di pagamento.\r\n\r\n")
-            + "TaltaTra Studio: 1.1.17\r\n" + NativeText.S("Gerätekennung: ","Device code: ","Identifiant de l’appareil : ","Codice dispositivo: ") + device + "\r\n"; }
+            + "TaltaTra Studio: " + Program.Version + "\r\n" + NativeText.S("Gerätekennung: ","Device code: ","Identifiant de l’appareil : ","Codice dispositivo: ") + device + "\r\n"; }
         public static string UriFor(string device){ return "mailto:"+Address+"?subject="+Uri.EscapeDataString(Subject)+"&body="+Uri.EscapeDataString(Body(device)); }
         public static string OrderBody(string device,string[] fields){ if(fields==null||fields.Length!=6||Array.Exists(fields,x=>string.IsNullOrWhiteSpace(x)||x.Length>70||x.IndexOfAny(new[]{'\r','\n','\0'})>=0))throw new InvalidOperationException(NativeText.S("Bitte alle Rechnungsfelder ausfüllen.","Please complete every billing field.","Veuillez remplir tous les champs de facturation.","Compilare tutti i campi di fatturazione."));
             if(!Regex.IsMatch(fields[5],"^[A-Z]{2}$"))throw new InvalidOperationException(NativeText.S("Bitte einen ISO-Ländercode eingeben, z. B. CH.","Enter an ISO country code, e.g. CH.","Saisissez un code pays ISO, p. ex. CH.","Inserire un codice paese ISO, ad es. CH."));

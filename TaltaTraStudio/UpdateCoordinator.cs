@@ -61,7 +61,7 @@ namespace TaltaTra
                 SetStatus(() => UiText.T("update.checking"));
                 VerifiedUpdate update = await service.CheckAsync(feed, cancellation.Token);
                 if (!IsCurrent(operation)) return;
-                if (!update.IsNewerThan("1.1.17")) { SetStatus(() => UiText.T("update.current")); return; }
+                if (!update.IsNewerThan(Program.Version)) { SetStatus(() => UiText.T("update.current")); return; }
                 SetStatus(() => UiText.T("update.available", update.Version));
 
                 if (!manual && storage.UpdateMode() == "auto" && !update.Paid && update.CanInstall(CurrentLicense()))
@@ -138,7 +138,7 @@ namespace TaltaTra
                     string path = dialog.FileName;
                     PreparedUpdate prepared = await Task.Run(delegate { return service.ImportPackage(path); });
                     if (!IsCurrent(operation)) { Discard(prepared); return; }
-                    if (!prepared.Update.IsNewerThan("1.1.17")) { Discard(prepared); SetStatus(() => UiText.T("update.current")); return; }
+                    if (!prepared.Update.IsNewerThan(Program.Version)) { Discard(prepared); SetStatus(() => UiText.T("update.current")); return; }
                     if (!Entitled(prepared.Update, true) || !IsCurrent(operation)) { Discard(prepared); return; }
                     ReplacePending(prepared);
                     PendingAutomatic = false;
@@ -281,7 +281,7 @@ namespace TaltaTra
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TaltaTraUpdater.exe"), executable, false);
             var plan = new Dictionary<string, object>();
             plan.Add("schema", 1);
-            plan.Add("sourceVersion", "1.1.17");
+            plan.Add("sourceVersion", Program.Version);
             plan.Add("manifest", Pending.ManifestJson);
             plan.Add("installerPath", Pending.InstallerPath);
             plan.Add("snapshotPath", snapshotPath);

@@ -89,7 +89,7 @@ namespace TaltaTra
                 using (var response = await GetAsync(client, address, timeout.Token).ConfigureAwait(false))
                 {
                     long? declared = response.Content.Headers.ContentLength;
-                    if (declared.HasValue && (declared.Value < 1 || declared.Value > 65536L))
+                    if (declared.HasValue && (declared.Value < 1 || declared.Value > UpdateCore.MaxManifestBytes))
                         throw new System.IO.InvalidDataException("Die Aktualisierungsbeschreibung ist leer oder zu gross.");
                     using (var input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     using (var output = new System.IO.MemoryStream())
@@ -98,7 +98,7 @@ namespace TaltaTra
                         int count;
                         while ((count = await input.ReadAsync(chunk, 0, chunk.Length, timeout.Token).ConfigureAwait(false)) > 0)
                         {
-                            if (output.Length + count > 65536L) throw new System.IO.InvalidDataException("Die Aktualisierungsbeschreibung ist zu gross.");
+                            if (output.Length + count > UpdateCore.MaxManifestBytes) throw new System.IO.InvalidDataException("Die Aktualisierungsbeschreibung ist zu gross.");
                             output.Write(chunk, 0, count);
                         }
                         string json;
@@ -153,7 +153,7 @@ namespace TaltaTra
                             while ((count = await input.ReadAsync(chunk, 0, chunk.Length, timeout.Token).ConfigureAwait(false)) > 0)
                             {
                                 total += count;
-                                if (total > update.SizeBytes || total > 524288000L) throw new System.IO.InvalidDataException("Die heruntergeladene Installationsdatei ist zu gross.");
+                                if (total > update.SizeBytes || total > UpdateCore.MaxInstallerBytes) throw new System.IO.InvalidDataException("Die heruntergeladene Installationsdatei ist zu gross.");
                                 await output.WriteAsync(chunk, 0, count, timeout.Token).ConfigureAwait(false);
                                 int percent = (int)((total * 100) / update.SizeBytes);
                                 if (progress != null && percent != reported) { progress.Report(percent); reported = percent; }

@@ -9,7 +9,7 @@ namespace TaltaTra
     public sealed class VerifiedUpdate
     {
         public string Version { get; private set; }
-        public string Product { get { return "taltatra-studio-desktop"; } }
+        public string Product { get { return LicenseCore.ProductId; } }
         public long SizeBytes { get; private set; }
         public string Sha256 { get; private set; }
         public string InstallerFile { get; private set; }
