@@ -19,7 +19,7 @@ namespace TaltaTra {
         public string DeviceCode { get; set; }
         public string LicenseId { get; set; }
         public string IssuedAt { get; set; }
-        // Monetization: Lizenzen mit Schema 2 nennen die höchste freigegebene
+        // Lizenzen mit Schema 2 nennen die höchste freigegebene
         // Hauptversion. Ältere Schema-1-Lizenzen bleiben auf Hauptversion 1.
         public int MaxMajor { get; set; }
         public LicenseInfo() { MaxMajor = 1; }
@@ -63,30 +63,30 @@ namespace TaltaTra {
             return s;
         }
         public static string CreateLicense(string privateKeyXml, string customer, string customerEmail, string deviceCode, string licenseId) {
-            // Monetization: bestehende Aufrufer behalten ihr Verhalten und
+            // Bestehende Aufrufer behalten ihr Verhalten und
             // bleiben für sich bereits freigegebene Hauptversion 1.
             return CreateLicenseInternal(privateKeyXml, customer, customerEmail, deviceCode, licenseId, 1, false);
         }
-        // Monetization: Kommerzielle 2.0-Lizenzen speichern die freigegebene
+        // Kommerzielle 2.0-Lizenzen speichern die freigegebene
         // Hauptversion in maxMajor und verwenden dafür schema 2.
         public static string CreateLicense(string privateKeyXml, string customer, string customerEmail, string deviceCode, string licenseId, int maxMajor) {
             if (maxMajor < 1 || maxMajor > 9999) throw new InvalidDataException("Die freigegebene Hauptversion muss zwischen 1 und 9999 liegen.");
             return CreateLicenseInternal(privateKeyXml, customer, customerEmail, deviceCode, licenseId, maxMajor, true);
         }
-        // Monetization: Eine Versionsprüfung nutzt genau drei prüfbare Segmente; keine freien Textvergleiche.
+        // Eine Versionsprüfung nutzt genau drei prüfbare Segmente; keine freien Textvergleiche.
         public static int[] ParseVersion(string version) {
             if (version == null || !Regex.IsMatch(version, @"^[1-9][0-9]{0,3}\.(?:0|[1-9][0-9]{0,3})\.(?:0|[1-9][0-9]{0,3})\z")) throw new InvalidDataException("Ungültige Programmversion. Erwartet wird zum Beispiel 1.1.0.");
             string[] parts = version.Split('.');
             return new[] { int.Parse(parts[0], CultureInfo.InvariantCulture), int.Parse(parts[1], CultureInfo.InvariantCulture), int.Parse(parts[2], CultureInfo.InvariantCulture) };
         }
-        // Monetization: Minor und Patch sind frei, die Hauptversion nur bis MaxMajor.
+        // Minor und Patch sind frei, die Hauptversion nur bis MaxMajor.
         public static bool CanUseVersion(LicenseInfo license, string version) {
             int[] v = ParseVersion(version);
             return license != null && license.MaxMajor >= v[0] && license.MaxMajor <= 9999;
         }
         private static string CreateLicenseInternal(string privateKeyXml, string customer, string customerEmail, string deviceCode, string licenseId, int maxMajor, bool extended) {
             var fields = new Dictionary<string, object>(); fields.Add("schema", 1); fields.Add("product", ProductId); fields.Add("grant", "perpetual"); fields.Add("deviceScheme", "machineguid-v1"); fields.Add("customer", (customer ?? "").Trim()); fields.Add("email", (customerEmail ?? "").Trim()); fields.Add("device", NormalizeDeviceCode(deviceCode)); fields.Add("licenseId", licenseId); fields.Add("issuedUtc", DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
-            // Monetization: Nur kommerziell ausgegebene Lizenzen nutzen schema 2 und müssen maxMajor enthalten.
+            // Nur kommerziell ausgegebene Lizenzen nutzen schema 2 und müssen maxMajor enthalten.
             if (extended) { fields["schema"] = 2; fields.Add("maxMajor", maxMajor); }
             byte[] payload = Encoding.UTF8.GetBytes(Json.Stringify(fields));
             using (RSACryptoServiceProvider rsa = NewRsa(3072)) {
@@ -107,11 +107,11 @@ namespace TaltaTra {
             using (RSACryptoServiceProvider rsa = NewRsa(3072)) { rsa.FromXmlString(publicKeyXml); if (rsa.KeySize < 3072 || s.Length != rsa.KeySize / 8 || !rsa.VerifyData(SignedBytes(p), CryptoConfig.MapNameToOID("SHA256"), s)) throw new InvalidDataException("Die Signatur der Lizenz ist ungültig."); }
             string innerJson; try { innerJson = new UTF8Encoding(false, true).GetString(p); } catch (DecoderFallbackException) { throw new InvalidDataException("Die Lizenzdatei enthält ungültigen Text."); }
             var o = Json.ParseObject(innerJson, 8192); bool schema2 = Json.NumberEquals(o, "schema", 1); bool schema3 = Json.NumberEquals(o, "schema", 2); if ((!schema2 && !schema3) || o.Count != (schema2 ? 9 : 10) || Text(o, "product", 100, true) != ProductId || Text(o, "grant", 30, true) != "perpetual" || Text(o, "deviceScheme", 40, true) != "machineguid-v1") throw new InvalidDataException("Diese Lizenz gilt nicht für TaltaTra Studio.");
-            // Monetization: Schema 2 enthält maxMajor; Schema 1 bleibt Major 1.
+            // Schema 2 enthält maxMajor; Schema 1 bleibt Major 1.
             int maxMajor = 1; if (schema3) { object m; if (!o.TryGetValue("maxMajor", out m) || !(m is double) || (double)m < 1 || (double)m > 9999 || (double)m != Math.Floor((double)m)) throw new InvalidDataException("Ungültige freigegebene Hauptversion."); maxMajor = (int)(double)m; }
             string dev = NormalizeDeviceCode(Text(o, "device", 50, true)); if (expectedDevice != null && dev != expectedDevice) throw new InvalidDataException("Diese Lizenz gehört zu einem anderen Gerät.");
             string id = Text(o, "licenseId", 100, true), issued = Text(o, "issuedUtc", 60, true); Guid g; DateTime t; if (!Guid.TryParse(id, out g) || g == Guid.Empty || !DateTime.TryParseExact(issued, "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out t) || t.Kind != DateTimeKind.Utc) throw new InvalidDataException("Ungültige Lizenznummer oder Ausstellungsdatum.");
-            // Monetization: Die freigegebene Hauptversion wird in die Lizenzinformation geladen und geprüft.
+            // Die freigegebene Hauptversion wird in die Lizenzinformation geladen und geprüft.
             return new LicenseInfo { Customer = Text(o, "customer", 200, true), CustomerEmail = Text(o, "email", 254, false), DeviceCode = dev, LicenseId = id, IssuedAt = issued, MaxMajor = maxMajor };
         }
     }
