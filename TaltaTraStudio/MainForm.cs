@@ -42,10 +42,10 @@ namespace TaltaTra
             Text = "TaltaTra Studio";
             Width = 1400;
             Height = 950;
-            MinimumSize = new System.Drawing.Size(980, 680);
+            MinimumSize = new Size(980, 680);
             StartPosition = FormStartPosition.CenterScreen;
             Font = new Font("Segoe UI", 10F);
-            try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             browser.Dock = DockStyle.Fill;
             Controls.Add(browser);
             var importLicense = new Button { Text = NativeText.S("Lizenz importieren", "Import licence", "Importer une licence", "Importa licenza"), AutoSize = true, Height = 32, Margin = new Padding(4) };
@@ -290,7 +290,7 @@ namespace TaltaTra
             RequireLicense();
             using (var dialog = new Form { Text = UiText.T("menu.about"), ClientSize = new Size(660, 530), Font = new Font("Segoe UI", 10F), StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false })
             {
-                var text = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = System.Drawing.SystemColors.Control, Location = new Point(25, 22), Size = new Size(610, 415), Text = "TaltaTra Studio " + Program.Version + "\r\n" + UiText.T("about.active") + "\r\n\r\n" + UiText.T("about.customer") + " " + license.Customer + "\r\n" + UiText.T("about.licenseId") + " " + license.LicenseId + "\r\n" + UiText.T("about.device") + " " + device + "\r\n\r\n" + UiText.T("about.provider") + "\r\n" + Program.Provider.Replace("\n", "\r\n") + "\r\n\r\n" + UiText.T("about.folder") + "\r\n" + storage.Root + "\r\n\r\n" + UiText.T("about.sources") + "\r\n" + UiText.T("about.notices") };
+                var text = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = SystemColors.Control, Location = new Point(25, 22), Size = new Size(610, 415), Text = "TaltaTra Studio " + Program.Version + "\r\n" + UiText.T("about.active") + "\r\n\r\n" + UiText.T("about.customer") + " " + license.Customer + "\r\n" + UiText.T("about.licenseId") + " " + license.LicenseId + "\r\n" + UiText.T("about.device") + " " + device + "\r\n\r\n" + UiText.T("about.provider") + "\r\n" + Program.Provider.Replace("\n", "\r\n") + "\r\n\r\n" + UiText.T("about.folder") + "\r\n" + storage.Root + "\r\n\r\n" + UiText.T("about.sources") + "\r\n" + UiText.T("about.notices") };
                 var close = new Button { Text = "Schliessen", Location = new Point(505, 465), Size = new Size(128, 36), DialogResult = DialogResult.OK };
                 var order = new Button { Text = LicenseOrder.Caption, Name = "orderLicense", Location = new Point(25, 465), Size = new Size(250, 36) };
                 order.Click += delegate { LicenseOrder.Open(dialog, device); };
