@@ -46,7 +46,7 @@ namespace TaltaTra.Tests
                 Assert.True(update.IsNewerThan(Program.Version));
                 Assert.False(update.IsOfflineOnly);
                 Assert.Equal("Die Signatur der Aktualisierung ist ungültig.", Assert.Throws<InvalidDataException>(() => UpdateCore.VerifyManifest(json, Program.PublicKey())).Message);
-                string payload = (string)Json.ParseObject(json, 65536)["payload"];
+                string payload = (string)Json.ParseObject(json, UpdateCore.MaxManifestBytes)["payload"];
                 string changed = json.Replace(payload, Convert.ToBase64String(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(Convert.FromBase64String(payload)).Replace("\"Neu\"", "\"Alt\""))));
                 Assert.NotEqual(json, changed);
                 Assert.Throws<InvalidDataException>(() => UpdateCore.VerifyManifest(changed, TestKeys.Public));
